@@ -34,7 +34,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
             IGlobalLogger logger,
             IWorkflowRunControllerFactory factory)
         {
-            var serviceProvider = context is ISupportServiceProvider supportServiceProvider ? supportServiceProvider.ServiceProvider : new AutofacServiceProvider(context);
+            var serviceProvider = context is ISupportServiceProvider supportServiceProvider ? supportServiceProvider.ServiceProvider : new AutofacServiceProvider((ILifetimeScope)context);
             
             _logger = logger.GetLogger();
             _notifier = notifier;

@@ -20,7 +20,6 @@ using Brimerel.Xcalibur.Service.Contracts.DataAccess;
 using Brimerel.Xcalibur.Service.Contracts.DataProcess;
 using Brimerel.Xcalibur.Service.Contracts.Workflow;
 using Brimerel.Xcalibur.Service.Workflow;
-using Brimerel.Xcalibur.Service.Workflow.Injections;
 using WorkflowCore.Interface;
 using WorkflowCore.Models;
 
@@ -49,7 +48,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
         private int _errorInjectionIndex;
         private WorkflowRunStatus _status;
 
-        internal WorkflowRunController(string jobId, IWorkflowHost host, IPersistenceProvider persistenceProvider,
+        public WorkflowRunController(string jobId, IWorkflowHost host, IPersistenceProvider persistenceProvider,
             IExperimentAccess experimentAccess, IExperimentRunMonitor runMonitor,
             IAcquisitionController acquisitionController, IEventNotifier notifier, ILogger logger,
             ISimpleAuditManager auditManager, IActionQueueManager actionQueueManager, GlobalData globalData)

@@ -27,15 +27,19 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
         protected override void Load(ContainerBuilder builder)
         {
             base.Load(builder);
-            builder.Register<Func<string, Autofac.Features.OwnedInstances.Owned<IJobExecutor>>>(ctx => jobType =>
+            builder.Register<Func<string, Autofac.Features.OwnedInstances.Owned<IJobExecutor>>>(c =>
+            {
+                var ctx = c.Resolve<IComponentContext>();
+                return jobType =>
                     {
                         var s1 = ctx.Resolve<Autofac.Features.OwnedInstances.Owned<IWorkflowController>>();
                         var s2 = ctx.Resolve<Func<string, Autofac.Features.OwnedInstances.Owned<IWorkflowController>>>();
                         var s3 = ctx.ResolveNamed<Autofac.Features.OwnedInstances.Owned<IJobExecutor>>(jobType, new TypedParameter(typeof(Autofac.Features.OwnedInstances.Owned<IWorkflowController>), s1), new TypedParameter(typeof(Func<string, Autofac.Features.OwnedInstances.Owned<IWorkflowController>>), s2));
                         return s3;
-                    }).Named<Func<string, Autofac.Features.OwnedInstances.Owned<IJobExecutor>>>("disposable-factory");
+                    };
+            }).Named<Func<string, Autofac.Features.OwnedInstances.Owned<IJobExecutor>>>("disposable-factory");
 
-            builder.RegisterType<WorkflowRunHost>().As<IWorkflowRunHost>().SingleInstance();
+            builder.RegisterType<WorkflowRunHost>().As<IWorkflowRunHost, IStartable>().SingleInstance();
             builder.RegisterType<WorkflowRunController>().As<IWorkflowRunController>();
             builder.RegisterType<WorkflowRunControllerFactory>().As<IWorkflowRunControllerFactory>().SingleInstance();
             builder.RegisterType<CommonWorkflowExecutor>().As<IJobExecutor>().Named<IJobExecutor>("CommonAcquireXItem");

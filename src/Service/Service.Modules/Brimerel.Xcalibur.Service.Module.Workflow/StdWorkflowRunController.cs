@@ -6,14 +6,12 @@ using Brimerel.Xcalibur.Common.Models;
 using Brimerel.Xcalibur.Common.Models.Experiment;
 using Brimerel.Xcalibur.Common.Models.WorkItem;
 using Brimerel.Xcalibur.Common.Models.Workflow;
-using Brimerel.Xcalibur.Common.Models.DataProcess.Messaging;
 using Brimerel.Xcalibur.Service.Contracts;
 using Brimerel.Xcalibur.Service.Contracts.Acquisition;
 using Brimerel.Xcalibur.Service.Contracts.Auditing;
 using Brimerel.Xcalibur.Service.Contracts.DataAccess;
 using Brimerel.Xcalibur.Service.Contracts.DataProcess;
 using Brimerel.Xcalibur.Service.Contracts.Workflow;
-using Brimerel.Xcalibur.Service.Utilities.Workflows.Errors;
 using WorkflowCore.Interface;
 
 namespace Brimerel.Xcalibur.Service.Module.Workflow;

@@ -55,7 +55,8 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
         {
           var eventProcessor = new EventProcessor(this, func, _logger);
           var disposable = item.Value.Item1.Subscribe(eventProcessor);
-          _eventSourcesSubscriptions.Add(item.Key, disposable);
+          _eventSourcesSubscriptions[item.Key] = _eventSourcesSubscriptions.TryGetValue(item.Key, out var previous)
+            ? new System.Reactive.Disposables.CompositeDisposable(previous, disposable) : disposable;
         }
       }
     }

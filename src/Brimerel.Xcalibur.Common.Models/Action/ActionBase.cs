@@ -1,0 +1,6 @@
+namespace Brimerel.Xcalibur.Common.Models.Action
+{
+    public abstract class ActionBase
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brimerel.Xcalibur.Common.Models.Exceptions
+{
+    public enum Severity
+    {
+        Warning,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Brimerel.Xcalibur.Common.Models.Experiment
+{
+    public interface IInjection
+    {
+        Guid Id { get; }
+
+        InjectionStatus Status { get; }
+    }
+}

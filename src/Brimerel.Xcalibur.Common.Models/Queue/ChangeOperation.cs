@@ -1,0 +1,8 @@
+namespace Brimerel.Xcalibur.Common.Models.Queue
+{
+    public enum ChangeOperation
+    {
+        Add,
+        Remove
+    }
+}

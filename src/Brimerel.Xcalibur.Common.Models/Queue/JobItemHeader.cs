@@ -1,0 +1,7 @@
+namespace Brimerel.Xcalibur.Common.Models.Queue
+{
+    public class JobItemHeader
+    {
+        public string Id { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Brimerel.Xcalibur.Common.Models.Queue
+{
+    public class ProgressChangedEventArgs : EventArgs
+    {
+    }
+}

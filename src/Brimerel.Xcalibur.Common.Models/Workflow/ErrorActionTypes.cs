@@ -1,0 +1,8 @@
+namespace Brimerel.Xcalibur.Common.Models.Workflow
+{
+    public enum ErrorActionTypes
+    {
+        StopRun,
+        RetryInjection
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brimerel.Xcalibur.Common.Models.Workflow
+{
+    public class StandardContext : ExperimentWorkflowContextBase
+    {
+    }
+}

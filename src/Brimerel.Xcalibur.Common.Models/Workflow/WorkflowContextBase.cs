@@ -1,0 +1,7 @@
+namespace Brimerel.Xcalibur.Common.Models.Workflow
+{
+    public abstract class WorkflowContextBase
+    {
+        public bool IsTerminated { get; set; }
+    }
+}

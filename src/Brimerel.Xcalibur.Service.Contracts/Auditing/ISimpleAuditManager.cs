@@ -1,0 +1,7 @@
+namespace Brimerel.Xcalibur.Service.Contracts.Auditing
+{
+    public interface ISimpleAuditManager
+    {
+        void LogEventRecord(string source, string description, string message);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Brimerel.Xcalibur.Service.Contracts.DataProcess
+{
+    public interface IActionQueueManager
+    {
+        void ResumeExperiment();
+    }
+}

@@ -1,0 +1,9 @@
+using Microsoft.Extensions.Logging;
+
+namespace Brimerel.Xcalibur.Service.Contracts
+{
+    public interface IGlobalLogger
+    {
+        ILogger GetLogger();
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Brimerel.Xcalibur.Service.Contracts
+{
+    public interface ISupportServiceProvider
+    {
+        IServiceProvider ServiceProvider { get; }
+    }
+}

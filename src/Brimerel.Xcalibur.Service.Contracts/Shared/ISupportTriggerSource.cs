@@ -1,0 +1,7 @@
+namespace Brimerel.Xcalibur.Service.Contracts.Shared
+{
+    public interface ISupportTriggerSource
+    {
+        void SetTriggerSource(ITriggerSource triggerSource);
+    }
+}

@@ -1,0 +1,30 @@
+using System.Threading.Tasks;
+using Brimerel.Xcalibur.Common.Models;
+using Brimerel.Xcalibur.Common.Models.Workflow;
+using Brimerel.Xcalibur.Service.Contracts.Workflow;
+
+namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
+{
+    public class WaitWorkflowResume : RunStepBase
+    {
+        public WaitWorkflowResume(IWorkflowRunHost runHost)
+            : base(runHost)
+        {
+        }
+
+        protected override async Task Run(IWorkflowRunController controller, ExperimentWorkflowContextBase data)
+        {
+            if (controller.InjectionStopRequested && !controller.WorkflowTerminationRequested)
+            {
+                var resumed = WaitForNotification(controller, "WorkflowResumed",
+                    () => controller.WorkflowTerminationRequested || controller.Status == WorkflowRunStatus.Started);
+                if (controller.Status == WorkflowRunStatus.Error && data.ActionOnError == ErrorActionTypes.RetryInjection)
+                {
+                    controller.Resume();
+                }
+
+                await resumed;
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Brimerel.Xcalibur.Common.Models.Action;
+
+namespace Brimerel.Xcalibur.Service.Workflow.Generic.Actions
+{
+    public class Action2 : ActionBase
+    {
+    }
+}
