@@ -19,6 +19,7 @@ namespace Brimerel.Xcalibur.Stubs
         private readonly LinkedList<Sequence> _sequences = new LinkedList<Sequence>();
         private readonly Dictionary<Guid, string> _rawFileNames = new Dictionary<Guid, string>();
         private readonly Dictionary<Guid, string> _rawFileBaseNames = new Dictionary<Guid, string>();
+        private readonly HashSet<string> _usedRawFileNames = new HashSet<string>();
         private readonly Dictionary<string, string> _groupNames = new Dictionary<string, string>();
         private readonly ManualResetEventSlim _abort = new ManualResetEventSlim();
         private readonly TimeSpan _injectionStepTime;
@@ -161,7 +162,7 @@ namespace Brimerel.Xcalibur.Stubs
         {
             lock (_lock)
             {
-                foreach (var (id, originalRawFileName) in injections)
+                foreach (var (id, originalRawFileName) in injections.Where(i => !string.IsNullOrEmpty(i.Item2)))
                 {
                     _rawFileBaseNames[id] = originalRawFileName;
                 }
@@ -198,7 +199,7 @@ namespace Brimerel.Xcalibur.Stubs
                 var baseName = Path.Combine(injection.PathToRawFileDirectory ?? string.Empty,
                     _rawFileBaseNames.TryGetValue(injectionId, out var name) ? name : Path.GetFileNameWithoutExtension(injection.RawFileNameWithExtension));
                 rawFileName = baseName + ".raw";
-                for (var suffix = 2; _rawFileNames.ContainsValue(rawFileName); suffix++)
+                for (var suffix = 2; !_usedRawFileNames.Add(rawFileName); suffix++)
                 {
                     rawFileName = $"{baseName}_{suffix}.raw";
                 }
@@ -394,11 +395,8 @@ namespace Brimerel.Xcalibur.Stubs
         {
             lock (_lock)
             {
-                while (!_disposed && _paused && sequence.Pending.Count != 0)
-                {
-                    Monitor.Wait(_lock);
-                }
-
+                // Paused, it holds even after the last injection: the run controller may insert one again
+                WaitWhilePaused();
                 injection = _disposed ? null : sequence.Pending.FirstOrDefault();
                 if (injection == null)
                 {
@@ -446,6 +444,11 @@ namespace Brimerel.Xcalibur.Stubs
 
                     Raise(new AcqInjectionEventArgs(jobId, "SampleError", injectionId, $"Instrument method {method} not found"));
                     return;
+                }
+
+                if (injectionId != Guid.Empty)
+                {
+                    GetNameOfInjectionRawFile(injectionId); // the raw file it acquires into
                 }
 
                 Raise(new AcqInjectionEventArgs(jobId, "SampleAcquire", injectionId));

@@ -58,6 +58,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
                 {
                     Type = "Unknown",
                     RawFileNameWithExtension = $"Sample{i}.raw",
+                    RawFileNameWithoutExtension = $"Sample{i}",
                     PathToRawFileDirectory = Folder,
                     FullPathToInstrumentMethodFilenameWithExtension = methods.ElementAtOrDefault(i)
                 });

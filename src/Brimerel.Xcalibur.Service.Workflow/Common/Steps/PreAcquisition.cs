@@ -20,8 +20,6 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
                 await Task.Delay(data.PreAcquisitionUserErrorDelay);
             }
 
-            // The instrument names the raw file of each injection
-            controller.SetNeedUpdateFileName();
             controller.UpdateInjectionStatus(data.CurrentInjection, InjectionStatus.Started);
         }
     }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Brimerel.Xcalibur.Common.Models.Workflow;
 using Brimerel.Xcalibur.Service.Contracts.Workflow;
@@ -10,7 +12,10 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
     // A step of an experiment run: it acts on the run's controller, which the run host holds
     public abstract class RunStepBase : StepBodyAsync
     {
-        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(100);
+        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(50);
+
+        private static readonly ConditionalWeakTable<IWorkflowRunController, ConcurrentQueue<string>> Notifications =
+            new ConditionalWeakTable<IWorkflowRunController, ConcurrentQueue<string>>();
 
         protected RunStepBase(IWorkflowRunHost runHost)
         {
@@ -32,33 +37,36 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
 
         protected abstract Task Run(IWorkflowRunController controller, ExperimentWorkflowContextBase data);
 
-        // True when the notification came; false when the wait was interrupted or the run has ended
+        // The controller's notifications are kept in order for the run's steps, so that none is missed
+        // while the workflow moves from one step to the next
+        protected static void ListenToNotifications(IWorkflowRunController controller)
+        {
+            var notifications = Notifications.GetValue(controller, _ => new ConcurrentQueue<string>());
+            controller.NotificationFired += (sender, name) => notifications.Enqueue(name);
+        }
+
+        // Takes the notifications up to the one awaited: true when it came, false when the wait was
+        // interrupted or the run has ended
         protected async Task<bool> WaitForNotification(IWorkflowRunController controller, string notification,
             Func<bool> interrupted)
         {
-            var received = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-
-            void OnNotificationFired(object sender, string name)
+            var notifications = Notifications.GetValue(controller, _ => new ConcurrentQueue<string>());
+            while (true)
             {
-                if (name == notification)
+                while (notifications.TryDequeue(out var name))
                 {
-                    received.TrySetResult(true);
-                }
-            }
-
-            controller.NotificationFired += OnNotificationFired;
-            try
-            {
-                while (!received.Task.IsCompleted && !interrupted() && RunHost.Controller == controller)
-                {
-                    await Task.WhenAny(received.Task, Task.Delay(PollInterval));
+                    if (name == notification)
+                    {
+                        return true;
+                    }
                 }
 
-                return received.Task.IsCompleted;
-            }
-            finally
-            {
-                controller.NotificationFired -= OnNotificationFired;
+                if (interrupted() || RunHost.Controller != controller)
+                {
+                    return false;
+                }
+
+                await Task.Delay(PollInterval);
             }
         }
 

@@ -16,6 +16,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
             // A stop, an error or a cancellation interrupts the injection that is running
             controller.StopInjectionRequested += (sender, e) => controller.InjectionStopRequested = true;
             controller.StopWorkflowRequested += (sender, e) => controller.InjectionStopRequested = true;
+            ListenToNotifications(controller);
             return Task.CompletedTask;
         }
     }

@@ -22,10 +22,12 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
             {
                 controller.InjectionStopRequested = false;
 
-                // The resume re-injected this injection (and those after a post-processing failure)
+                // The resume re-injected this injection (and those after a post-processing failure),
+                // which the instrument acquires into a new raw file
                 if (IsToBeAcquired(controller.Experiment.Injections[data.CurrentInjection].Status))
                 {
                     data.CurrentInjection--;
+                    controller.SetNeedUpdateFileName();
                 }
             }
 

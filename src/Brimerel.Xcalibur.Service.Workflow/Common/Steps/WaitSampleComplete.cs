@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Threading.Tasks;
 using Brimerel.Xcalibur.Common.Models;
 using Brimerel.Xcalibur.Common.Models.Workflow;
@@ -17,7 +18,13 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
             if (!controller.InjectionStopRequested &&
                 await WaitForNotification(controller, "SampleComplete", () => InjectionInterrupted(controller)))
             {
-                controller.UpdateInjectionStatus(data.CurrentInjection, InjectionStatus.Completed);
+                // The last injection whose acquisition started: a skip may have moved the current injection on
+                var injection = controller.Experiment.Injections.Take(data.CurrentInjection + 1).ToList()
+                    .FindLastIndex(i => i.Status == InjectionStatus.AcquisitionStarted);
+                if (injection > -1)
+                {
+                    controller.UpdateInjectionStatus(injection, InjectionStatus.Completed);
+                }
             }
         }
     }

@@ -16,14 +16,12 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
         {
             if (controller.InjectionStopRequested && !controller.WorkflowTerminationRequested)
             {
-                var resumed = WaitForNotification(controller, "WorkflowResumed",
-                    () => controller.WorkflowTerminationRequested || controller.Status == WorkflowRunStatus.Started);
                 if (controller.Status == WorkflowRunStatus.Error && data.ActionOnError == ErrorActionTypes.RetryInjection)
                 {
                     controller.Resume();
                 }
 
-                await resumed;
+                await WaitForNotification(controller, "WorkflowResumed", () => controller.WorkflowTerminationRequested);
             }
         }
     }
