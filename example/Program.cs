@@ -12,11 +12,12 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 
+var enumsAsNames = new StringEnumConverter();
 using var container = ServiceHost.Build(TimeSpan.FromSeconds(1),
     logging => logging.AddSimpleConsole(options => options.SingleLine = true), new GlobalData());
 var runController = container.Resolve<IRunController>();
 using var events = container.Resolve<IExperimentRunMonitor>().ExperimentEvents
-    .Subscribe(e => Console.WriteLine($"EVENT {e.GetType().Name} {JsonConvert.SerializeObject(e, new StringEnumConverter())}"));
+    .Subscribe(e => Console.WriteLine($"EVENT {e.GetType().Name} {JsonConvert.SerializeObject(e, enumsAsNames)}"));
 
 Console.WriteLine("Commands: submit WORKFLOW FILE | pause|resume|stop|delete JOBID | status | jobs | experiment JOBID | quit");
 string line;
@@ -53,13 +54,13 @@ while ((line = Console.ReadLine()) != null)
                 Console.WriteLine(runController.DeleteExperiment(words[1]));
                 break;
             case "status":
-                Console.WriteLine(JsonConvert.SerializeObject(runController.GetCurrentRunStatus()));
+                Console.WriteLine(JsonConvert.SerializeObject(runController.GetCurrentRunStatus(), enumsAsNames));
                 break;
             case "jobs":
                 Console.WriteLine("Jobs: " + string.Join(" ", runController.GetCurrentJobs().Select(j => j.Id)));
                 break;
             case "experiment":
-                Console.WriteLine(JsonConvert.SerializeObject(runController.GetExperimentByJobId(words[1]), Formatting.Indented));
+                Console.WriteLine(JsonConvert.SerializeObject(runController.GetExperimentByJobId(words[1]), Formatting.Indented, enumsAsNames));
                 break;
             case "quit":
                 return;

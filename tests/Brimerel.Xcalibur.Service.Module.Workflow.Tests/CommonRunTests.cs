@@ -91,6 +91,41 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
         }
 
         [Fact]
+        public void SampleError_WithContinueOnError_RetriesTheInjectionWithoutAResume()
+        {
+            var method = Path.Combine(_host.Folder, "missing.meth");
+            var experiment = _host.NewExperiment(1, method);
+            experiment.Settings.ContinueOnError = true;
+            var jobId = _host.Submit("CommonWorkflow", experiment);
+
+            TestHost.WaitUntil(() => _host.EventsOf<InjectionErrorEventArgs>(jobId).Count() > 1);
+            File.WriteAllText(method, "method");
+
+            _host.WaitUntilEnded(jobId);
+            Assert.Equal(InjectionStatus.Completed, experiment.Injections.Single().Status);
+        }
+
+        [Fact]
+        public void StartupMethodError_StopsBeforeTheFirstInjection_AndResumeGoesOn()
+        {
+            var method = Path.Combine(_host.Folder, "startup.meth");
+            File.WriteAllText(method, "method");
+            var experiment = _host.NewExperiment(1);
+            experiment.Settings.StartupInstrumentMethod = method;
+            var jobId = _host.Submit("CommonWorkflow", experiment);
+            File.Delete(method);
+
+            TestHost.WaitUntil(() => _host.EventsOf<InjectionErrorEventArgs>(jobId).Any());
+
+            Assert.Equal(WorkflowTiming.PreSequence, _host.EventsOf<InjectionErrorEventArgs>(jobId).Single().Source);
+            Assert.True(_host.RunController.GetCurrentRunStatus().CanResume);
+            Assert.Equal(InjectionStatus.Pending, experiment.Injections.Single().Status);
+            Assert.True(_host.RunController.ResumeExperiment(jobId));
+            _host.WaitUntilEnded(jobId);
+            Assert.Equal(InjectionStatus.Completed, experiment.Injections.Single().Status);
+        }
+
+        [Fact]
         public void ErrorPostProcessing_ThenResume_ReinjectsFromTheFailedInjection()
         {
             var experiment = _host.NewExperiment(3);

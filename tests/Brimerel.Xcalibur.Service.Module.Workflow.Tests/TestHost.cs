@@ -25,6 +25,13 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
 
         private readonly IDisposable _subscription;
 
+        static TestHost()
+        {
+            // Each running job holds a pool thread, and so does a test that waits for it: on a machine of two
+            // cores the pool would otherwise be too small for the workflow's own tasks
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public TestHost(GlobalData globalData = null)
         {
             Folder = Directory.CreateTempSubdirectory("xcalibur-tests").FullName;

@@ -5,7 +5,5 @@ namespace Brimerel.Xcalibur.Common.Models.Experiment
     public interface IInjection
     {
         Guid Id { get; }
-
-        InjectionStatus Status { get; }
     }
 }
