@@ -4,7 +4,7 @@ using Brimerel.Xcalibur.Service.Contracts.Workflow;
 
 namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
 {
-    public class WaitStartupShutdownResume : RunStepBase
+    public class WaitStartupShutdownResume : WaitWorkflowResume
     {
         public WaitStartupShutdownResume(IWorkflowRunHost runHost)
             : base(runHost)
@@ -13,14 +13,14 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
 
         protected override async Task Run(IWorkflowRunController controller, ExperimentWorkflowContextBase data)
         {
-            if (controller.InjectionStopRequested && !controller.WorkflowTerminationRequested)
-            {
-                await WaitForNotification(controller, "WorkflowResumed", () => controller.WorkflowTerminationRequested);
-                controller.InjectionStopRequested = false;
-            }
-
+            await base.Run(controller, data);
+            controller.InjectionStopRequested = false;
             controller.IsStartingUp = false;
             controller.IsShuttingDown = false;
+            if (controller.WorkflowTerminationRequested)
+            {
+                controller.Complete();
+            }
         }
     }
 }
