@@ -12,9 +12,9 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
     // A step of an experiment run: it acts on the run's controller, which the run host holds
     public abstract class RunStepBase : StepBodyAsync
     {
-        private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(50);
+        private static readonly TimeSpan _pollInterval = TimeSpan.FromMilliseconds(50);
 
-        private static readonly ConditionalWeakTable<IWorkflowRunController, ConcurrentQueue<string>> Notifications =
+        private static readonly ConditionalWeakTable<IWorkflowRunController, ConcurrentQueue<string>> _notifications =
             new ConditionalWeakTable<IWorkflowRunController, ConcurrentQueue<string>>();
 
         protected RunStepBase(IWorkflowRunHost runHost)
@@ -41,7 +41,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
         // while the workflow moves from one step to the next
         protected static void ListenToNotifications(IWorkflowRunController controller)
         {
-            var notifications = Notifications.GetValue(controller, _ => new ConcurrentQueue<string>());
+            var notifications = _notifications.GetOrCreateValue(controller);
             controller.NotificationFired += (sender, name) => notifications.Enqueue(name);
         }
 
@@ -50,7 +50,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
         protected async Task<bool> WaitForNotification(IWorkflowRunController controller, string notification,
             Func<bool> interrupted)
         {
-            var notifications = Notifications.GetValue(controller, _ => new ConcurrentQueue<string>());
+            var notifications = _notifications.GetOrCreateValue(controller);
             while (true)
             {
                 while (notifications.TryDequeue(out var name))
@@ -66,7 +66,15 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
                     return false;
                 }
 
-                await Task.Delay(PollInterval);
+                await Task.Delay(_pollInterval);
+            }
+        }
+
+        protected static async Task WaitWhile(Func<bool> condition)
+        {
+            while (condition())
+            {
+                await Task.Delay(_pollInterval);
             }
         }
 
@@ -77,7 +85,6 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
             if (controller.IsOverlapError)
             {
                 controller.IsOverlapError = false;
-                controller.IsAcquiringDuringOverlapError = true;
                 controller.Stop();
             }
 

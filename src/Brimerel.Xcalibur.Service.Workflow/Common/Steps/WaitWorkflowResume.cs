@@ -22,6 +22,10 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
                 }
 
                 await WaitForNotification(controller, "WorkflowResumed", () => controller.WorkflowTerminationRequested);
+
+                // The resume has ended once the run is started again: until then the controller acts on nothing else
+                await WaitWhile(() => controller.Status != WorkflowRunStatus.Started &&
+                                      !controller.WorkflowTerminationRequested && RunHost.Controller == controller);
             }
         }
     }
