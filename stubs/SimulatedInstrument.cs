@@ -20,7 +20,6 @@ namespace Brimerel.Xcalibur.Stubs
         private readonly Dictionary<Guid, string> _rawFileNames = new Dictionary<Guid, string>();
         private readonly Dictionary<Guid, string> _rawFileBaseNames = new Dictionary<Guid, string>();
         private readonly HashSet<string> _usedRawFileNames = new HashSet<string>();
-        private readonly Dictionary<string, string> _groupNames = new Dictionary<string, string>();
         private readonly ManualResetEventSlim _abort = new ManualResetEventSlim();
         private readonly TimeSpan _injectionStepTime;
         private Sequence _current;
@@ -171,12 +170,9 @@ namespace Brimerel.Xcalibur.Stubs
             InsertInjections(jobId, experiment, injections.Select(i => i.Item1), out error);
         }
 
+        // The simulated instrument keeps nothing of an experiment once its sequence has run
         public void ExperimentEnded(string jobId)
         {
-            lock (_lock)
-            {
-                _groupNames.Remove(jobId);
-            }
         }
 
         public string GetNameOfInjectionRawFile(Guid injectionId)
@@ -293,20 +289,13 @@ namespace Brimerel.Xcalibur.Stubs
             }
         }
 
+        // Group names are shown by an instrument's own display, which the simulated instrument has not
         public void AddGroupInfoMapping(string jobId, (string, IExperiment) groupInfo)
         {
-            lock (_lock)
-            {
-                _groupNames[jobId] = groupInfo.Item1;
-            }
         }
 
         public void RemoveGroupInfoMapping(List<string> jobIds)
         {
-            lock (_lock)
-            {
-                jobIds.ForEach(id => _groupNames.Remove(id));
-            }
         }
 
         public void Dispose()
