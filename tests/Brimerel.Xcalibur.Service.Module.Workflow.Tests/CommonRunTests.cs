@@ -74,10 +74,10 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
         public void SampleError_StopsTheRunWithTheError_AndResumeReinjects()
         {
             var method = Path.Combine(_host.Folder, "missing.meth");
-            var experiment = _host.NewExperiment(2, null, method);
+            var experiment = _host.NewExperiment(3, null, method);
             var jobId = _host.Submit("CommonWorkflow", experiment);
 
-            TestHost.WaitUntil(() => experiment.Injections[1].Status == InjectionStatus.Error);
+            TestHost.WaitUntil(() => _host.EventsOf<InjectionErrorEventArgs>(jobId).Any());
 
             var error = _host.EventsOf<InjectionErrorEventArgs>(jobId).Single();
             Assert.Equal((1, WorkflowTiming.InjectionCompleted), (error.Index, error.Source));
@@ -87,7 +87,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
             File.WriteAllText(method, "method");
             Assert.True(_host.RunController.ResumeExperiment(jobId));
             _host.WaitUntilEnded(jobId);
-            Assert.Equal(new[] { InjectionStatus.Completed, InjectionStatus.Completed }, _host.Statuses(experiment));
+            Assert.Equal(Enumerable.Repeat(InjectionStatus.Completed, 3), _host.Statuses(experiment));
         }
 
         [Fact]

@@ -122,7 +122,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
         }
 
         [Fact]
-        public void SubmitExperiment_AcquireX_RunsMethodsAndGroupsAheadOfTheQueueInOrder()
+        public void SubmitExperiment_AcquireX_RunsMethodsAndEachGroupToTheEndAheadOfTheQueueInOrder()
         {
             var sequences = _host.Instrument.EventStream.Where(e => e.EventName == "SequenceStart").Select(e => e.JobId).Replay();
             sequences.Connect();
@@ -142,6 +142,12 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
             Assert.DoesNotContain(order[0], jobs.Append(queuedJob));
             Assert.DoesNotContain(order[3], jobs.Append(queuedJob));
             Assert.Equal(queuedJob, order[4]);
+            // Each group's job runs to its end, though the next one starts as soon as the instrument ends the last
+            jobs.ForEach(_host.WaitUntilEnded);
+            Assert.All(children.SelectMany(c => c.Injections), i => Assert.Equal(InjectionStatus.Completed, i.Status));
+            Assert.All(jobs, j => Assert.Single(_host.EventsOf<ExperimentEndEventArgs>(j)));
+            _host.WaitUntilEnded(queuedJob);
+            Assert.Empty(_host.RunController.GetCurrentJobs());
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
                 return;
             }
 
-            if (controller.Status == WorkflowRunStatus.Error)
+            if (IsInjectionError(controller))
             {
                 controller.UpdateInjectionStatus(data.CurrentInjection, InjectionStatus.Error);
                 await Task.Delay(data.PostAcquisitionUserErrorDelay);

@@ -14,7 +14,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
         protected override Task Run(IWorkflowRunController controller, ExperimentWorkflowContextBase data)
         {
             // A stop, an error or a cancellation interrupts the injection that is running
-            controller.StopInjectionRequested += (sender, e) => controller.InjectionStopRequested = true;
+            controller.StopInjectionRequested += (sender, e) => InterruptInjection(controller, e);
             controller.StopWorkflowRequested += (sender, e) => controller.InjectionStopRequested = true;
             ListenToNotifications(controller);
             return Task.CompletedTask;

@@ -13,6 +13,9 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
         {
         }
 
+        // A SampleComplete that the instrument reported before the run's job ended still completes the injection
+        protected override bool RunsAfterEnd => true;
+
         protected override async Task Run(IWorkflowRunController controller, ExperimentWorkflowContextBase data)
         {
             if (!controller.InjectionStopRequested &&

@@ -16,7 +16,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
         {
             if (controller.InjectionStopRequested && !controller.WorkflowTerminationRequested)
             {
-                if (controller.Status == WorkflowRunStatus.Error && data.ActionOnError == ErrorActionTypes.RetryInjection)
+                if (IsInjectionError(controller) && data.ActionOnError == ErrorActionTypes.RetryInjection)
                 {
                     controller.Resume();
                 }
