@@ -18,7 +18,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
             {
                 controller.Complete();
             }
-            else if (controller.InjectionStopRequested && RunHost.Controller == controller)
+            else if (controller.InjectionStopRequested && !HasEnded(controller))
             {
                 controller.InjectionStopRequested = false;
 

@@ -25,7 +25,7 @@ namespace Brimerel.Xcalibur.Service.Workflow.Common.Steps
 
                 // The resume has ended once the run is started again: until then the controller acts on nothing else
                 await WaitWhile(() => controller.Status != WorkflowRunStatus.Started &&
-                                      !controller.WorkflowTerminationRequested && RunHost.Controller == controller);
+                                      !controller.WorkflowTerminationRequested && !HasEnded(controller));
             }
         }
     }
