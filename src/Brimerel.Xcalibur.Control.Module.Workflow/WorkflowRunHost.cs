@@ -62,9 +62,10 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
                 disposable.Disposed += ControllerDisposed;
             }
 
+            _workflowLock = new AutoResetEvent(false);
             Controller.Start(workItem, data);
 
-            WaitWorkflow(Controller.WorkflowId, cancellationToken);
+            WaitWorkflow(Controller?.WorkflowId, cancellationToken);
         }
 
         private void ControllerDisposed(object sender, EventArgs e)
@@ -97,10 +98,11 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
 
         private void WaitWorkflow(string workflowId, CancellationToken cancellationToken)
         {
-            if (workflowId == Controller?.WorkflowId)
+            // The wait handle is made before the controller starts, so that no exit is lost; once the workflow has exited, none is left
+            var workflowLock = _workflowLock;
+            if (workflowLock != null && workflowId == Controller?.WorkflowId)
             {
-                _workflowLock = new AutoResetEvent(false);
-                _workflowLock.WaitOne();
+                workflowLock.WaitOne();
             }
         }
 

@@ -20,14 +20,21 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
             _host.Dispose();
         }
 
-        // Submits the experiment and returns once the instrument acquires the injection
-        private string Run(Experiment experiment, int acquiringInjection)
+        // Does the action and returns once the instrument acquires the injection
+        private void AcquireAfter(Experiment experiment, int acquiringInjection, Action action)
         {
             var acquiring = _host.Instrument.EventStream.FirstAsync(e => e.EventName == "SampleAcquire" &&
                 ((AcqInjectionEventArgs)e).InjectionId == experiment.Injections[acquiringInjection].Id).Replay();
             using var connection = acquiring.Connect();
-            var jobId = _host.Submit("CommonWorkflow", experiment);
+            action();
             acquiring.Timeout(TimeSpan.FromSeconds(20)).Wait();
+        }
+
+        // Submits the experiment and returns once the instrument acquires the injection
+        private string Run(Experiment experiment, int acquiringInjection)
+        {
+            string jobId = null;
+            AcquireAfter(experiment, acquiringInjection, () => jobId = _host.Submit("CommonWorkflow", experiment));
             return jobId;
         }
 
@@ -128,8 +135,10 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
         [Fact]
         public void ErrorPostProcessing_ThenResume_ReinjectsFromTheFailedInjection()
         {
-            var experiment = _host.NewExperiment(3);
-            var jobId = Run(experiment, 1);
+            // A skipped injection lies between the failed and the current one: it was never prepared
+            var experiment = _host.NewExperiment(4);
+            var jobId = Run(experiment, 0);
+            AcquireAfter(experiment, 2, () => _host.RunHost.Controller.SkipTo(experiment.Injections[2].Id));
 
             _host.RunHost.Controller.ErrorPostProcessing(experiment.Injections[0].Id, WorkflowTiming.InjectionCompleted, "Processing failed");
 
@@ -137,8 +146,8 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
             TestHost.WaitUntil(() => _host.RunController.GetCurrentRunStatus().Status == WorkflowRunStatus.Stopped);
             Assert.True(_host.RunController.ResumeExperiment(jobId));
             _host.WaitUntilEnded(jobId);
-            Assert.Equal(Enumerable.Repeat(InjectionStatus.Completed, 3), _host.Statuses(experiment));
-            Assert.Equal(new[] { "Sample0_2.raw", "Sample1_2.raw" }, RawFileNames(jobId));
+            Assert.Equal(Enumerable.Repeat(InjectionStatus.Completed, 4), _host.Statuses(experiment));
+            Assert.Equal(new[] { "Sample0_2.raw", "Sample1.raw", "Sample2_2.raw" }, RawFileNames(jobId));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using Autofac;
 using Brimerel.Xcalibur.Common.Models;
@@ -93,6 +94,20 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow.Tests
             _host.WaitUntilEnded(jobId);
             Assert.Equal(new[] { InjectionStatus.Cutout, InjectionStatus.Cutout }, _host.Statuses(experiment).Skip(1));
             Assert.Null(_host.RunController.GetExperimentByJobId(jobId));
+        }
+
+        [Fact]
+        public void DeleteExperiment_AsTheRunStarts_EndsTheJobWithoutAFailure()
+        {
+            var experiment = _host.NewExperiment(2);
+            using var deleteAtStart = _host.Container.Resolve<IExperimentRunMonitor>().ExperimentEvents
+                .OfType<ExperimentStartEventArgs>().Subscribe(e => _host.RunController.DeleteExperiment(e.JobId));
+
+            var jobId = _host.Submit("StandardWorkflow", experiment);
+
+            _host.WaitUntilEnded(jobId);
+            Assert.Equal(new[] { InjectionStatus.Cutout, InjectionStatus.Cutout }, _host.Statuses(experiment));
+            Assert.DoesNotContain(_host.Logs, l => l.Contains("failed"));
         }
 
         [Fact]

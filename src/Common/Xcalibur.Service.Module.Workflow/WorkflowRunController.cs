@@ -626,7 +626,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
                 for (var index = currentIndex; index >= _errorInjectionIndex; index--)
                 {
                     var supportRT = Experiment.Injections[index] as ISupportRuntimeData;
-                    var originalRawFileName = Experiment.Injections[currentIndex].RawFileNameWithoutExtension;
+                    var originalRawFileName = Experiment.Injections[index].RawFileNameWithoutExtension;
                     if (supportRT != null)
                     {
                         if (supportRT.RuntimeData.ContainsKey("originalRawFileName"))
@@ -636,7 +636,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
                         else
                         {
                             supportRT.RuntimeData.Add("originalRawFileName",
-                                Experiment.Injections[currentIndex].RawFileNameWithoutExtension);
+                                Experiment.Injections[index].RawFileNameWithoutExtension);
                         }
                     }
 
