@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using Autofac;
+using Autofac.Features.OwnedInstances;
 using Microsoft.Extensions.DependencyInjection;
 using Brimerel.Xcalibur.Common.Models.Action;
 using Brimerel.Xcalibur.Service.Contracts.Queue;
@@ -19,7 +20,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
     [ExcludeFromCodeCoverage]
     public class Module : Autofac.Module
     {
-        public Module(Microsoft.Extensions.DependencyInjection.IServiceCollection services)
+        public Module(IServiceCollection services)
         {
             ConfigureServices(services);
         }
@@ -27,17 +28,16 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
         protected override void Load(ContainerBuilder builder)
         {
             base.Load(builder);
-            builder.Register<Func<string, Autofac.Features.OwnedInstances.Owned<IJobExecutor>>>(c =>
+            builder.Register<Func<string, Owned<IJobExecutor>>>(c =>
             {
                 var ctx = c.Resolve<IComponentContext>();
                 return jobType =>
                     {
-                        var s1 = ctx.Resolve<Autofac.Features.OwnedInstances.Owned<IWorkflowController>>();
-                        var s2 = ctx.Resolve<Func<string, Autofac.Features.OwnedInstances.Owned<IWorkflowController>>>();
-                        var s3 = ctx.ResolveNamed<Autofac.Features.OwnedInstances.Owned<IJobExecutor>>(jobType, new TypedParameter(typeof(Autofac.Features.OwnedInstances.Owned<IWorkflowController>), s1), new TypedParameter(typeof(Func<string, Autofac.Features.OwnedInstances.Owned<IWorkflowController>>), s2));
-                        return s3;
+                        var workflowController = ctx.Resolve<Owned<IWorkflowController>>();
+                        var workflowControllerFactory = ctx.Resolve<Func<string, Owned<IWorkflowController>>>();
+                        return ctx.ResolveNamed<Owned<IJobExecutor>>(jobType, new TypedParameter(typeof(Owned<IWorkflowController>), workflowController), new TypedParameter(typeof(Func<string, Owned<IWorkflowController>>), workflowControllerFactory));
                     };
-            }).Named<Func<string, Autofac.Features.OwnedInstances.Owned<IJobExecutor>>>("disposable-factory");
+            }).Named<Func<string, Owned<IJobExecutor>>>("disposable-factory");
 
             builder.RegisterType<WorkflowRunHost>().As<IWorkflowRunHost, IStartable>().SingleInstance();
             builder.RegisterType<WorkflowRunController>().As<IWorkflowRunController>();
