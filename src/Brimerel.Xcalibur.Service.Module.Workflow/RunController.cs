@@ -260,8 +260,7 @@ internal class RunController : IRunController
         {
             if (this._runHost.Controller?.JobId == jobId)
             {
-                var ret = _acquisitionController.DeleteAllPendingInjections();
-                if (ret)
+                if (_acquisitionController.DeleteAllPendingInjections())
                 {
                     this._logger?.LogInformation("RunController.DeleteExperiment: DeleteAllPendingInjections");
                     return _jobProcessEngine.Cancel(jobId);
@@ -270,8 +269,7 @@ internal class RunController : IRunController
             }
             else
             {
-                var ret = _acquisitionController.DeletePendingExperiment(jobId);
-                if (ret)
+                if (_acquisitionController.DeletePendingExperiment(jobId))
                 {
                     this._logger?.LogInformation("RunController.DeleteExperiment: DeletePendingSequence");
                     return _jobProcessEngine.Cancel(jobId);
@@ -306,8 +304,7 @@ internal class RunController : IRunController
     // Get current jobs
     public JobItemHeader[] GetCurrentJobs()
     {
-        var items = this._jobProcessEngine.CurrentJobs.ToArray();
-        return items;
+        return this._jobProcessEngine.CurrentJobs.ToArray();
     }
 
     // Get experiment by job ID

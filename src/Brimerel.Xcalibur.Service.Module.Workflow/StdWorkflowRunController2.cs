@@ -148,8 +148,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
       if (context is ExperimentWorkflowContextBase data)
       {
         data.JobId = JobId;
-        var experiment = _experimentAccess.GetExperiment(data.JobId);
-        Experiment = experiment;
+        Experiment = _experimentAccess.GetExperiment(data.JobId);
         _runMonitor.RaiseEvent(new ExperimentStartEventArgs(JobId));
         lock (AcquisitionAccessLock)
         {
@@ -402,20 +401,17 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
 
     protected void OnPauseInjection(EventArgs e)
     {
-      var handle = PauseInjectionRequested;
-      handle?.Invoke(this, e);
+      PauseInjectionRequested?.Invoke(this, e);
     }
 
     protected void OnResumeInjection(EventArgs e)
     {
-      var handle = ResumeInjectionRequested;
-      handle?.Invoke(this, e);
+      ResumeInjectionRequested?.Invoke(this, e);
     }
 
     protected void OnStopInjection(EventArgs e)
     {
-      var handle = StopInjectionRequested;
-      handle?.Invoke(this, e);
+      StopInjectionRequested?.Invoke(this, e);
     }
 
     private void NotifierOnCancelRequested(object sender, EventArgs eventArgs)

@@ -130,8 +130,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
 
                 experimentContext.JobId = JobId;
 
-                var experiment = _experimentAccess.GetExperiment(experimentContext.JobId);
-                Experiment = experiment;
+                Experiment = _experimentAccess.GetExperiment(experimentContext.JobId);
 
                 if (GlobalData.Options.HasFlag(Options.WaitAfterUserError))
                 {
@@ -143,7 +142,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
                     experimentContext.PostAcquisitionUserErrorDelay = 3000;
                 }
 
-                experimentContext.ActionOnError = experiment.Settings.ContinueOnError
+                experimentContext.ActionOnError = Experiment.Settings.ContinueOnError
                     ? ErrorActionTypes.RetryInjection
                     : ErrorActionTypes.StopRun;
 
@@ -178,8 +177,7 @@ namespace Brimerel.Xcalibur.Service.Module.Workflow
                         Experiment.Injections[i].Status = InjectionStatus.Skipped;
                     }
 
-                    var result = SetCurrentIndex(nextInjectionIndex - 1).Result;
-                    if (!result) return;
+                    if (!SetCurrentIndex(nextInjectionIndex - 1).Result) return;
 
                     AcquisitionController.DeleteInjectionsSkipTo(injectionId);
 
